@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Jotunn.Managers;
+using Props_Corpses;
 using UnityEngine;
 
 // Rendered like vanilla: each accessory remains a native VisEquipment child

@@ -139,6 +139,9 @@ static class PoseBridge
     {
         string resource = "Corpse01.Poses.body_" + id + ".pose";
         Assembly asm = typeof(PoseBridge).Assembly;
+        // A pose file in the export folder comes first; a rejected one falls back to the resource.
+        string file = PosePath(id);
+        if (File.Exists(file) && TryApply(id, skin, frame, () => File.OpenRead(file), file, info, warn)) return true;
         // A missing resource returns false without a warning. A rejected file returns false after
         // warning.
         if (!asm.GetManifestResourceNames().Contains(resource)) return false;

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using Props_Corpses;
 using UnityEngine;
 
 internal static class StaticBodies {

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Props_Corpses;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -77,7 +77,7 @@ namespace Props_Corpses
             // prefabs.
             localization.AddTranslation("English",en);localization.AddTranslation("Russian",ru);PrefabManager.OnVanillaPrefabsAvailable+=Register;
         }
-        private void OnDestroy(){PrefabManager.OnVanillaPrefabsAvailable-=Register;if(harmony!=null)harmony.UnpatchSelf();}
+        private void OnDestroy(){PrefabManager.OnVanillaPrefabsAvailable-=Register;if(harmony!=null)harmony.UnpatchAll(harmony.Id);}
         /// <summary>
         /// Prefix on ArmorStand.CanAttach. Returning true lets the game decide; returning false
         /// with __result=false refuses the item. Only helmet-only bodies are restricted, and they
