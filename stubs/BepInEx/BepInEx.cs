@@ -69,7 +69,9 @@ namespace BepInEx.Configuration
         public string Description { get; internal set; }
         public object DefaultValue { get; internal set; }
         public abstract object BoxedValue { get; set; }
-        internal string Text => TypeDescriptor.GetConverter(BoxedValue.GetType()).ConvertToInvariantString(BoxedValue);
+        internal string Text => Write(BoxedValue);
+        /// <summary>Booleans are written in lower case, other values by their type's converter.</summary>
+        internal static string Write(object value) => value is bool b ? (b ? "true" : "false") : TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -122,8 +124,8 @@ namespace BepInEx.Configuration
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             var lines = new List<string> { "## Settings file was created by plugin " + owner?.Name + " v" + owner?.Version, "## Plugin GUID: " + owner?.GUID, "" };
-            var bound = entries.Select(e => (e.Section, e.Key, e.Text, e.Description, Type: e.BoxedValue.GetType().Name, Default: e.DefaultValue))
-                .Concat(read.Where(r => !entries.Any(e => e.Section == r.Key.Item1 && e.Key == r.Key.Item2)).Select(r => (r.Key.Item1, r.Key.Item2, r.Value, (string)null, (string)null, (object)null)));
+            var bound = entries.Select(e => (e.Section, e.Key, e.Text, e.Description, Type: e.BoxedValue.GetType().Name, Default: ConfigEntryBase.Write(e.DefaultValue)))
+                .Concat(read.Where(r => !entries.Any(e => e.Section == r.Key.Item1 && e.Key == r.Key.Item2)).Select(r => (r.Key.Item1, r.Key.Item2, r.Value, (string)null, (string)null, (string)null)));
             foreach (var group in bound.GroupBy(e => e.Item1))
             {
                 lines.Add("[" + group.Key + "]");

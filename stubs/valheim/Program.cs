@@ -179,7 +179,7 @@ public static class Program
             bool off = c is Behaviour b && !b.enabled || c is Renderer r && !r.enabled || c is Collider k && !k.enabled;
             parts.Add(c.GetType().Name + (off ? " (off)" : ""));
         }
-        lines.Add(indent + go.name + (go.activeSelf ? "" : " [inactive]") + " at " + t.localPosition + (parts.Count > 0 ? " {" + string.Join(", ", parts) + "}" : ""));
+        lines.Add(indent + go.name + (go.activeSelf ? "" : " [inactive]") + " at " + t.localPosition + (t.localRotation == Quaternion.identity ? "" : " rot " + t.localEulerAngles) + (parts.Count > 0 ? " {" + string.Join(", ", parts) + "}" : ""));
         Mesh mesh = go.GetComponent<MeshFilter>()?.sharedMesh ?? go.GetComponent<SkinnedMeshRenderer>()?.sharedMesh;
         if (mesh) lines.Add(indent + "  mesh " + mesh.name + ": vertices=" + mesh.vertexCount + ", submeshes=" + mesh.subMeshCount + ", bounds " + mesh.bounds);
         Renderer renderer = go.GetComponent<Renderer>();
