@@ -44,12 +44,7 @@ public class PieceTable : MonoBehaviour
     public void UpdateAvailable(Player player)
     {
         m_availablePieces.Clear();
-        foreach (GameObject prefab in m_pieces)
-        {
-            Piece piece = prefab.GetComponent<Piece>();
-            if (piece.m_enabled) m_availablePieces.Add(piece);
-        }
-        m_availablePieces.Sort((a, b) => a.m_category.CompareTo(b.m_category));
+        m_availablePieces.AddRange(m_pieces.Select(prefab => prefab.GetComponent<Piece>()).Where(piece => piece.m_enabled).OrderBy(piece => piece.m_category));
     }
 }
 

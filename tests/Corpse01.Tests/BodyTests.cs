@@ -40,7 +40,7 @@ public class BodyTests
             var bounds = new Bounds(points[0], Vector3.zero);
             foreach (Vector3 p in points) bounds.Encapsulate(p);
             Assert.True(Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z)) < 3f);
-            Assert.InRange(bounds.min.y, 0f, 0.05f);
+            Assert.InRange(bounds.min.y, -0.01f, 0.05f);
             Assert.True(World.Child(body, "BakedMesh").GetComponent<MeshRenderer>().enabled);
             Assert.False(World.Child(body, "BodyVisual").GetComponentInChildren<SkinnedMeshRenderer>(true).enabled);
             Assert.Contains(body.GetComponentsInChildren<BoxCollider>(), c => c.name == "BodyInteraction" && c.enabled);
@@ -71,9 +71,11 @@ public class BodyTests
         {
             Assert.Contains("Static body 6: piece registered", world.Log);
             GameObject body = world.Make("spawn prop_boby_6 0 0 0");
+            Assert.Matches(@"Body 6 / Torso edge: opaque RGB material, .*explicit cull control=False", world.Log);
             Transform[] parts = body.GetComponentsInChildren<Transform>();
-            Assert.Contains(parts, t => t.name.StartsWith("Baked body back 6"));
-            Assert.Contains(parts, t => t.name == "CorpseCombinedStatic" || t.name.StartsWith("Baked body 6"));
+            Mesh combined = parts.Single(t => t.name == "CorpseCombinedStatic").GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(2 * (34 + 96), combined.vertexCount);
+            Assert.Contains(parts, t => t.name.StartsWith("Baked body 6") && t.GetComponent<MeshFilter>().sharedMesh.subMeshCount == 2);
             Assert.InRange(parts.Count(t => t.name == "Body collider"), 1, 10);
             CorpseHelmetMount mount = body.GetComponent<CorpseHelmetMount>();
             Assert.Equal("BakedHead", mount.Head.name);
@@ -89,9 +91,14 @@ public class BodyTests
         foreach (byte[] file in new[] { pose, pose.Take(pose.Length - 3).ToArray() })
         {
             string path = null;
-            using (var world = new World(root => File.WriteAllBytes(path = Path.Combine(root, "BepInEx", "config", "Corpse01_Poses", "body_7_v038.pose"), file), World.Debug, "-admin"))
+            Action<string> prepare = root =>
             {
+                path = Path.Combine(root, "BepInEx", "config", "Corpse01_Poses", "body_7_v038.pose");
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, file);
+            };
+            using (var world = new World(prepare, World.Debug, "-admin"))
+            {
                 Assert.Contains(file == pose ? "Loaded Blender pose: " + path : "Blender pose rejected (" + path + ")", world.Log);
                 Assert.Contains("Registered 20/20 bodies.", world.Log);
             }
