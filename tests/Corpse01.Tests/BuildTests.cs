@@ -44,6 +44,10 @@ public class BuildTests
             world.Run("admin off");
             world.Run("look " + World.Id(body));
             Assert.Equal("remove: refused", world.Run("remove"));
+            // An explicit target is judged instead of the hovered body.
+            MethodInfo check = AccessTools.Method(typeof(Player), "CheckCanRemovePiece");
+            Assert.True((bool)check.Invoke(Player.m_localPlayer, new object[] { floor.GetComponent<Piece>() }));
+            Assert.False((bool)check.Invoke(Player.m_localPlayer, new object[] { body.GetComponent<Piece>() }));
             world.Run("look " + World.Id(floor));
             Assert.Equal("remove: removed", world.Run("remove"));
             world.Run("admin on");
@@ -87,20 +91,6 @@ public class BuildTests
             Assert.Throws<NullReferenceException>(() => table.UpdateAvailable(Player.m_localPlayer));
             Assert.Same(pieces, table.m_pieces);
             Assert.Contains(pieces, p => p && p.name == "prop_boby_3");
-        }
-    }
-
-    [Fact]
-    public void AnExplicitRemovalTargetIsJudgedInsteadOfTheHoveredPiece()
-    {
-        using (var world = new World("", "-admin"))
-        {
-            GameObject body = world.Make("build prop_boby_3 1 0 2"), floor = world.Make("build wood_floor 5 0 5");
-            world.Run("admin off");
-            world.Run("look " + World.Id(body));
-            MethodInfo check = AccessTools.Method(typeof(Player), "CheckCanRemovePiece");
-            Assert.True((bool)check.Invoke(Player.m_localPlayer, new object[] { floor.GetComponent<Piece>() }));
-            Assert.False((bool)check.Invoke(Player.m_localPlayer, new object[] { body.GetComponent<Piece>() }));
         }
     }
 }
