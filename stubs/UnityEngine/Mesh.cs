@@ -12,7 +12,6 @@ namespace Unity.Collections
         T[] items;
         internal NativeArray(T[] items) { this.items = items; }
         public int Length => items == null ? 0 : items.Length;
-        public bool IsCreated => items != null;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public T[] ToArray() => items == null ? new T[0] : (T[])items.Clone();
         public void Dispose() { items = null; }
@@ -114,7 +113,6 @@ namespace UnityEngine
         List<Shape> m_shapes = new List<Shape>();
         IndexFormat m_indexFormat = IndexFormat.UInt16;
         Bounds m_bounds;
-        bool m_readable = true;
 
         public Mesh() { }
 
@@ -135,20 +133,19 @@ namespace UnityEngine
         }
 
         static T[] Copy<T>(T[] a) => a == null ? null : (T[])a.Clone();
-        T[] Read<T>(T[] a) => m_readable ? (T[])a.Clone() : new T[0];
-        void Writable() { if (!m_readable) throw new InvalidOperationException("Mesh '" + name + "' is not readable"); }
+        static T[] Read<T>(T[] a) => (T[])a.Clone();
 
         /// <summary>A per-vertex channel: empty clears it, otherwise it must hold one entry per vertex.</summary>
         T[] Channel<T>(T[] value, string what)
         {
-            Writable();
             if (value == null || value.Length == 0) return new T[0];
             if (value.Length != m_vertices.Length)
                 throw new ArgumentException("Mesh." + what + " is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
             return (T[])value.Clone();
         }
 
-        public bool isReadable => m_readable;
+        /// <summary>Stand-in meshes always keep their data on the CPU.</summary>
+        public bool isReadable => true;
         public int vertexCount => m_vertices.Length;
 
         public Vector3[] vertices
@@ -156,7 +153,6 @@ namespace UnityEngine
             get => Read(m_vertices);
             set
             {
-                Writable();
                 value = value ?? new Vector3[0];
                 int max = m_submeshes.SelectMany(s => s).DefaultIfEmpty(-1).Max();
                 if (max >= value.Length) throw new ArgumentException("Mesh.vertices is too small. The supplied vertex array has less vertices than are referenced by the triangles array.");
@@ -229,14 +225,14 @@ namespace UnityEngine
 
         public int[] triangles
         {
-            get => m_readable ? m_submeshes.SelectMany(s => s).ToArray() : new int[0];
-            set { Writable(); int[] t = Checked(value ?? new int[0]); m_submeshes = new List<int[]> { t }; RecalculateBounds(); }
+            get => m_submeshes.SelectMany(s => s).ToArray();
+            set { int[] t = Checked(value ?? new int[0]); m_submeshes = new List<int[]> { t }; RecalculateBounds(); }
         }
 
         public int[] GetTriangles(int submesh) { CheckSubMesh(submesh); return Read(m_submeshes[submesh]); }
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
-            Writable(); CheckSubMesh(submesh);
+            CheckSubMesh(submesh);
             m_submeshes[submesh] = Checked(triangles ?? new int[0]);
             if (calculateBounds) RecalculateBounds();
         }
@@ -256,7 +252,6 @@ namespace UnityEngine
         }
 
         /// <summary>Marks the mesh as no longer readable from the CPU; the stand-in keeps its data for the engine's own use.</summary>
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_readable = false; }
 
         // Blend shapes.
         public int blendShapeCount => m_shapes.Count;
@@ -279,7 +274,6 @@ namespace UnityEngine
         }
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
-            Writable();
             int n = m_vertices.Length;
             if (deltaVertices == null || deltaVertices.Length != n || (deltaNormals != null && deltaNormals.Length != n) || (deltaTangents != null && deltaTangents.Length != n))
                 throw new ArgumentException("Blend shape delta arrays must have vertexCount (" + n + ") entries");
@@ -341,7 +335,6 @@ namespace UnityEngine
         /// <summary>Each vertex gets the normalized sum of the area-weighted normals of the triangles that use it.</summary>
         public void RecalculateNormals()
         {
-            Writable();
             var n = new Vector3[m_vertices.Length];
             foreach (int[] t in m_submeshes)
                 for (int i = 0; i + 2 < t.Length; i += 3)
@@ -357,7 +350,6 @@ namespace UnityEngine
         /// V direction. Does nothing without normals and UVs.</summary>
         public void RecalculateTangents()
         {
-            Writable();
             int count = m_vertices.Length;
             if (count == 0 || m_normals.Length != count || m_uv.Length != count) return;
             var sdir = new Vector3[count]; var tdir = new Vector3[count];
@@ -389,9 +381,8 @@ namespace UnityEngine
         /// Null meshes, unreadable meshes and invalid submesh indices are skipped.</summary>
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true, bool hasLightmapData = false)
         {
-            Writable();
             if (combine == null) throw new ArgumentNullException(nameof(combine));
-            var use = combine.Where(c => c.mesh && c.mesh.m_readable && c.subMeshIndex >= 0 && c.subMeshIndex < c.mesh.subMeshCount).ToArray();
+            var use = combine.Where(c => c.mesh && c.subMeshIndex >= 0 && c.subMeshIndex < c.mesh.subMeshCount).ToArray();
             bool hasN = use.Any(c => c.mesh.m_normals.Length > 0), hasT = use.Any(c => c.mesh.m_tangents.Length > 0);
             bool hasUV = use.Any(c => c.mesh.m_uv.Length > 0), hasC = use.Any(c => c.mesh.m_colors.Length > 0);
             var v = new List<Vector3>(); var n = new List<Vector3>(); var t = new List<Vector4>(); var uv = new List<Vector2>(); var col = new List<Color32>();
@@ -567,7 +558,6 @@ namespace UnityEngine
         /// <summary>Gives this mesh the topology and UVs/colors of source with new vertex data (used for baking).</summary>
         internal void SetBaked(Mesh source, Vector3[] v, Vector3[] n, Vector4[] t)
         {
-            m_readable = true;
             m_vertices = v; m_normals = n; m_tangents = t;
             m_uv = (Vector2[])source.m_uv.Clone(); m_colors = (Color32[])source.m_colors.Clone();
             m_weights = new BoneWeight[0]; m_bindposes = new Matrix4x4[0]; m_shapes.Clear();

@@ -17,7 +17,7 @@ namespace UnityEngine
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Renderer : Component
     {
@@ -274,15 +274,12 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => Set(m_Floats, name, value);
         public Texture GetTexture(string name) { Texture t = Get(m_Textures, name, null); return t ? t : null; }
         public void SetTexture(string name, Texture value) => Set(m_Textures, name, value);
-        public Vector2 GetTextureScale(string name) => Get(m_Scales, name, Vector2.one);
         public void SetTextureScale(string name, Vector2 value) => Set(m_Scales, name, value);
-        public Vector2 GetTextureOffset(string name) => Get(m_Offsets, name, Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => Set(m_Offsets, name, value);
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
-        public void EnableKeyword(string keyword) { if (keyword != null) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { if (keyword != null) m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) => keyword != null && m_Keywords.Contains(keyword);
 
@@ -378,38 +375,7 @@ namespace UnityEngine
 
         void Readable() { if (!m_Readable) throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
 
-        static int Wrap(int i, int size, TextureWrapMode mode)
-        {
-            switch (mode)
-            {
-                case TextureWrapMode.Clamp: return Math.Max(0, Math.Min(size - 1, i));
-                case TextureWrapMode.Mirror:
-                    {
-                        int period = size * 2, k = ((i % period) + period) % period;
-                        return k < size ? k : period - 1 - k;
-                    }
-                case TextureWrapMode.MirrorOnce:
-                    {
-                        int k = i < 0 ? -i - 1 : i;
-                        return Math.Min(size - 1, k);
-                    }
-                default: return ((i % size) + size) % size;
-            }
-        }
-
-        /// <summary>Coordinates outside the texture wrap or clamp as its wrapMode says.</summary>
-        public Color GetPixel(int x, int y)
-        {
-            Readable();
-            return m_Pixels[Wrap(y, height, wrapMode) * width + Wrap(x, width, wrapMode)];
-        }
         public Color[] GetPixels() { Readable(); return (Color[])m_Pixels.Clone(); }
-        /// <summary>Pixels outside the texture are ignored.</summary>
-        public void SetPixel(int x, int y, Color color)
-        {
-            Readable();
-            if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = Store(color);
-        }
         public void SetPixels(Color[] colors)
         {
             Readable();

@@ -38,7 +38,6 @@ public class Player : Humanoid
     }
 
     public void SetSelectedPiece(Piece piece) { m_selectedPiece = piece; }
-    public Piece GetSelectedPiece() => m_selectedPiece;
     public void Aim(Vector3? groundPoint) { m_aimPoint = groundPoint; }
     public GameObject GetPlacementGhost() => m_placementGhost;
     public PlacementStatus GetPlacementStatus() => m_placementStatus;

@@ -57,7 +57,6 @@ public class Localization
             AddWord("Russian", word.Key, word.Value);
     }
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) { m_language = language; }
     public void AddWord(string language, string key, string value)
     {

@@ -27,7 +27,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
         public int m_variant;
         [NonSerialized] public GameObject m_dropPrefab;
         public ItemData Clone() => (ItemData)MemberwiseClone();

@@ -42,8 +42,6 @@ public class ZNet : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public long GetUID() => m_uid;
-    public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isDedicated;
     /// <summary>What the server tells this peer about its place on the admin list.</summary>
     public void SetLocalPlayerAdmin(bool admin) { m_localAdmin = admin; }
     public bool LocalPlayerIsAdminOrHost() => m_localAdmin || (m_isServer && !m_isDedicated);
