@@ -251,8 +251,6 @@ namespace UnityEngine
             return (int[])t.Clone();
         }
 
-        /// <summary>Marks the mesh as no longer readable from the CPU; the stand-in keeps its data for the engine's own use.</summary>
-
         // Blend shapes.
         public int blendShapeCount => m_shapes.Count;
         Shape GetShape(int i) { if (i < 0 || i >= m_shapes.Count) throw new ArgumentOutOfRangeException("shapeIndex", "Blend shape index " + i + " out of range"); return m_shapes[i]; }

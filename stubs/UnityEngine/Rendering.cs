@@ -133,8 +133,6 @@ namespace UnityEngine
             return m_Mesh;
         }
 
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-
         /// <summary>Linear-blend skinning of the current pose, blend shapes applied first, into this renderer's space
         /// (its position and rotation, and also its scale when useScale).</summary>
         public void BakeMesh(Mesh mesh, bool useScale)
