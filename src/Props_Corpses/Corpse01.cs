@@ -311,7 +311,7 @@ namespace Props_Corpses
             // Normals use the inverse-transpose of the rigid matrix so they stay perpendicular
             // under non-uniform scale. Normals and tangents are written back only when their
             // counts match the vertex count.
-            if(!source.isReadable){Mesh live2=new Mesh();skin.updateWhenOffscreen=true;skin.BakeMesh(live2,true);Matrix4x4 rigid2=frame.worldToLocalMatrix*skin.transform.localToWorldMatrix;Vector3[] v2=live2.vertices,n2=live2.normals;Vector4[] t2=live2.tangents;Matrix4x4 nm2=rigid2.inverse.transpose;for(int i2=0;i2<v2.Length;i2++)v2[i2]=rigid2.MultiplyPoint3x4(v2[i2]);for(int i2=0;i2<n2.Length;i2++)n2[i2]=nm2.MultiplyVector(n2[i2]).normalized;for(int i2=0;i2<t2.Length;i2++){Vector3 tt=rigid2.MultiplyVector(new Vector3(t2[i2].x,t2[i2].y,t2[i2].z)).normalized;t2[i2]=new Vector4(tt.x,tt.y,tt.z,t2[i2].w);}live2.vertices=v2;if(n2.Length==v2.Length)live2.normals=n2;if(t2.Length==v2.Length)live2.tangents=t2;live2.RecalculateBounds();return live2;}
+            if(!source.isReadable){Mesh baked=new Mesh();skin.updateWhenOffscreen=true;skin.BakeMesh(baked,true);Matrix4x4 toFrame=frame.worldToLocalMatrix*skin.transform.localToWorldMatrix;Vector3[] bakedVertices=baked.vertices,bakedNormals=baked.normals;Vector4[] bakedTangents=baked.tangents;Matrix4x4 normalMatrix=toFrame.inverse.transpose;for(int i=0;i<bakedVertices.Length;i++)bakedVertices[i]=toFrame.MultiplyPoint3x4(bakedVertices[i]);for(int i=0;i<bakedNormals.Length;i++)bakedNormals[i]=normalMatrix.MultiplyVector(bakedNormals[i]).normalized;for(int i=0;i<bakedTangents.Length;i++){Vector3 tangent=toFrame.MultiplyVector(new Vector3(bakedTangents[i].x,bakedTangents[i].y,bakedTangents[i].z)).normalized;bakedTangents[i]=new Vector4(tangent.x,tangent.y,tangent.z,bakedTangents[i].w);}baked.vertices=bakedVertices;if(bakedNormals.Length==bakedVertices.Length)baked.normals=bakedNormals;if(bakedTangents.Length==bakedVertices.Length)baked.tangents=bakedTangents;baked.RecalculateBounds();return baked;}
             Vector3[] vertices=source.vertices;Vector3[] normals=source.normals;Vector4[] tangents=source.tangents;BoneWeight[] weights=source.boneWeights;Matrix4x4[] bindposes=source.bindposes;Transform[] bones=skin.bones;
             if(weights.Length!=vertices.Length||bones.Length!=bindposes.Length)throw new Exception("Unsupported body skin weights: "+skin.name);
             // Active blend shapes are added before skinning, using the last frame scaled linearly.
@@ -384,8 +384,8 @@ namespace Props_Corpses
             // parent.
             foreach(MeshRenderer mr in source.GetComponentsInChildren<MeshRenderer>(true)){if(!mr.enabled||!Visible(mr.transform,source.transform)||IsGroomVisual(mr.transform,source.transform))continue;if(!(mr.transform.IsChildOf(hips)||(originalBody.transform.parent&&mr.transform.IsChildOf(originalBody.transform.parent))))continue;MeshFilter sourceFilter=mr.GetComponent<MeshFilter>();if(!sourceFilter||!sourceFilter.sharedMesh)continue;Transform host=Clone(mr.transform);if(!host||host.GetComponent<MeshFilter>())continue;host.gameObject.AddComponent<MeshFilter>().sharedMesh=sourceFilter.sharedMesh;MeshRenderer copy=host.gameObject.AddComponent<MeshRenderer>();copy.sharedMaterials=mr.sharedMaterials;MaterialPropertyBlock block=new MaterialPropertyBlock();mr.GetPropertyBlock(block);copy.SetPropertyBlock(block);}
             // Bone name to cloned bone; duplicate names keep the first.
-            Dictionary<string,Transform> dict=originalBody.bones.Where(delegate(Transform b){return b && map.ContainsKey(b);}).GroupBy(delegate(Transform b){return b.name;}).ToDictionary(delegate(IGrouping<string,Transform> g){return g.Key;},delegate(IGrouping<string,Transform> g){return map[g.First()];});
-            Transform Bone(string n){return dict.TryGetValue(n,out Transform t)?t:null;}
+            Dictionary<string,Transform> clonedBones=originalBody.bones.Where(delegate(Transform b){return b && map.ContainsKey(b);}).GroupBy(delegate(Transform b){return b.name;}).ToDictionary(delegate(IGrouping<string,Transform> g){return g.Key;},delegate(IGrouping<string,Transform> g){return map[g.First()];});
+            Transform Bone(string n){return clonedBones.TryGetValue(n,out Transform t)?t:null;}
             Vector3 D(float x,float y,float z){return heading*new Vector3(x,y,z).normalized;}
             Vector3 V(float x,float y,float z){return new Vector3(x,y,z);}
             void Aim(string a,string b,Vector3 direction)
@@ -420,7 +420,7 @@ namespace Props_Corpses
             }
             // These attach points are set by name even when they are not serialized.
             foreach(string name in new[]{"m_helmet","m_leftHand","m_rightHand","m_leftBack","m_rightBack","m_backMelee","m_backBow","m_backShield","m_backTool","m_backAtgeir","m_hair","m_beard"}){
-                Transform source2=ReadField(originalVis,name) as Transform;if(source2 && source2.IsChildOf(source.transform))SetField(targetVis,name,Clone(source2));
+                Transform attachPoint=ReadField(originalVis,name) as Transform;if(attachPoint && attachPoint.IsChildOf(source.transform))SetField(targetVis,name,Clone(attachPoint));
             }
             // Falls back to the Head bone when the player has no helmet point.
             Transform headMount=(ReadField(originalVis,"m_helmet") as Transform);Transform runtimeHelmet=headMount?Clone(headMount):head;
@@ -432,12 +432,12 @@ namespace Props_Corpses
             Dictionary<string,Vector3> restFrontLocal=new Dictionary<string,Vector3>();
             if(longEmote)
             {
-                Transform right=Bone("Hips"),left=Bone("Neck");
-                Transform leftFoot=Bone("LeftUpLeg"),rightFoot=Bone("RightUpLeg");
-                if(right&&left&&leftFoot&&rightFoot)
+                Transform clonedHips=Bone("Hips"),neck=Bone("Neck");
+                Transform leftThigh=Bone("LeftUpLeg"),rightThigh=Bone("RightUpLeg");
+                if(clonedHips&&neck&&leftThigh&&rightThigh)
                 {
-                    Vector3 up=(left.position-right.position).normalized;
-                    Vector3 lateral=Vector3.ProjectOnPlane(rightFoot.position-leftFoot.position,up).normalized;
+                    Vector3 up=(neck.position-clonedHips.position).normalized;
+                    Vector3 lateral=Vector3.ProjectOnPlane(rightThigh.position-leftThigh.position,up).normalized;
                     Vector3 front=Vector3.Cross(lateral,up).normalized;
                     // Normalising a zero vector yields zero, so the 0.9 checks reject degenerate
                     // skeletons.
@@ -445,7 +445,7 @@ namespace Props_Corpses
                         heading=Quaternion.LookRotation(front,up);
                 }
                 // Records body-forward in each bone's local space for FoldLimb's twist reference.
-                foreach(var pair in dict)
+                foreach(var pair in clonedBones)
                     restFrontLocal[pair.Key]=pair.Value.InverseTransformDirection(heading*Vector3.forward);
             }
             void AimLocal(string a,string b,Vector3 d){Aim(a,b,D(d.x,d.y,d.z));}
@@ -546,7 +546,7 @@ namespace Props_Corpses
                 FoldArm(side,toLocal*elbow,toLocal*wrist);
             }
             Transform FindFinger(Transform hand,string term)
-            {return dict.Values.Where(delegate(Transform t){return t&&t!=hand&&t.IsChildOf(hand)&&t.name.IndexOf(term,StringComparison.OrdinalIgnoreCase)>=0;}).OrderBy(delegate(Transform t){return (t.position-hand.position).sqrMagnitude;}).FirstOrDefault();}
+            {return clonedBones.Values.Where(delegate(Transform t){return t&&t!=hand&&t.IsChildOf(hand)&&t.name.IndexOf(term,StringComparison.OrdinalIgnoreCase)>=0;}).OrderBy(delegate(Transform t){return (t.position-hand.position).sqrMagnitude;}).FirstOrDefault();}
             void TurnPalm(string side,Vector3 palmFacing)
             {
                 Transform hand=Bone(side+"Hand"),foreArm=Bone(side+"ForeArm");if(!hand||!foreArm)return;
@@ -661,7 +661,7 @@ namespace Props_Corpses
             bool eyesClosed=false;
             // Closes the eyes and shuts the mouth through blend shapes whose names match.
             foreach(SkinnedMeshRenderer sr in corpse.GetComponentsInChildren<SkinnedMeshRenderer>(true))for(int shape=0;shape<sr.sharedMesh.blendShapeCount;shape++){string n=sr.sharedMesh.GetBlendShapeName(shape).ToLowerInvariant();if(n.Contains("blink")||(n.Contains("eye")&&n.Contains("clos"))){sr.SetBlendShapeWeight(shape,100);eyesClosed=true;}else if(n.Contains("jawopen")||n.Contains("mouthopen"))sr.SetBlendShapeWeight(shape,0);}
-    SkinnedMeshRenderer sk=map[originalBody.transform].GetComponent<SkinnedMeshRenderer>();if(!sk)throw new Exception("Failed to copy original body renderer");
+            SkinnedMeshRenderer sk=map[originalBody.transform].GetComponent<SkinnedMeshRenderer>();if(!sk)throw new Exception("Failed to copy original body renderer");
             float? floorLocalY=null;
             // Floor fitting needs readable vertices and runs only for hand-authored poses other
             // than 9.
@@ -899,39 +899,39 @@ namespace Props_Corpses
         /// Composes planeFrame ← world ← bone ← bind pose for each contact bone. It must run again
         /// after any joint rotation before vertices are skinned.
         /// </summary>
-        static void ComputeContactMatrices(ref PoseConstraints a,ref PoseRuntime b)
+        static void ComputeContactMatrices(ref PoseConstraints constraints,ref PoseRuntime runtime)
         {
-            Matrix4x4 inverseAuthoredPosition=b.planeFrame.worldToLocalMatrix;
-            for(int boneIndex=0;boneIndex<a.contactBones.Length;boneIndex++)
-                b.matricesContact[boneIndex]=inverseAuthoredPosition*a.contactBones[boneIndex].localToWorldMatrix*a.bindContact[boneIndex];
+            Matrix4x4 worldToPlane=runtime.planeFrame.worldToLocalMatrix;
+            for(int boneIndex=0;boneIndex<constraints.contactBones.Length;boneIndex++)
+                runtime.matricesContact[boneIndex]=worldToPlane*constraints.contactBones[boneIndex].localToWorldMatrix*constraints.bindContact[boneIndex];
         }
         /// <summary>
         /// Linear blend skinning into planeFrame space, divided by the sum of positive weights. If
         /// the weights sum to ≤0.0001, the unskinned vertex is returned unchanged.
         /// </summary>
-        static Vector3 SkinContact(int i,ref PoseConstraints a,ref PoseRuntime b)
-        {BoneWeight w=a.contactWeights[i];Vector3 v=a.contactVertices[i],result=Vector3.zero;float sum=0;if(w.weight0>0){result+=b.matricesContact[w.boneIndex0].MultiplyPoint3x4(v)*w.weight0;sum+=w.weight0;}if(w.weight1>0){result+=b.matricesContact[w.boneIndex1].MultiplyPoint3x4(v)*w.weight1;sum+=w.weight1;}if(w.weight2>0){result+=b.matricesContact[w.boneIndex2].MultiplyPoint3x4(v)*w.weight2;sum+=w.weight2;}if(w.weight3>0){result+=b.matricesContact[w.boneIndex3].MultiplyPoint3x4(v)*w.weight3;sum+=w.weight3;}return sum>0.0001f?result/sum:v;}
+        static Vector3 SkinContact(int i,ref PoseConstraints constraints,ref PoseRuntime runtime)
+        {BoneWeight w=constraints.contactWeights[i];Vector3 v=constraints.contactVertices[i],result=Vector3.zero;float sum=0;if(w.weight0>0){result+=runtime.matricesContact[w.boneIndex0].MultiplyPoint3x4(v)*w.weight0;sum+=w.weight0;}if(w.weight1>0){result+=runtime.matricesContact[w.boneIndex1].MultiplyPoint3x4(v)*w.weight1;sum+=w.weight1;}if(w.weight2>0){result+=runtime.matricesContact[w.boneIndex2].MultiplyPoint3x4(v)*w.weight2;sum+=w.weight2;}if(w.weight3>0){result+=runtime.matricesContact[w.boneIndex3].MultiplyPoint3x4(v)*w.weight3;sum+=w.weight3;}return sum>0.0001f?result/sum:v;}
         /// <summary>
         /// Resets every slot to +∞, then takes the lowest skinned Y per part. Slots 0–17 follow
         /// contactNames, 18–19 are the left and right knee regions, and 20 is the lowest vertex
         /// overall. A slot with no vertices stays infinite and is skipped by callers.
         /// </summary>
-        static void MeasureContacts(ref PoseConstraints a,ref PoseRuntime b)
-        {ComputeContactMatrices(ref a,ref b);for(int i=0;i<b.mins.Length;i++)b.mins[i]=float.PositiveInfinity;for(int i=0;i<a.contactVertices.Length;i++){float y=SkinContact(i,ref a,ref b).y;if(float.IsNaN(y)||float.IsInfinity(y))continue;b.mins[20]=Mathf.Min(b.mins[20],y);int part=b.vertexPart[i];if(part>=0)b.mins[part]=Mathf.Min(b.mins[part],y);int knee=b.nearKnee[i];if(knee>=0)b.mins[knee]=Mathf.Min(b.mins[knee],y);}}
+        static void MeasureContacts(ref PoseConstraints constraints,ref PoseRuntime runtime)
+        {ComputeContactMatrices(ref constraints,ref runtime);for(int i=0;i<runtime.mins.Length;i++)runtime.mins[i]=float.PositiveInfinity;for(int i=0;i<constraints.contactVertices.Length;i++){float y=SkinContact(i,ref constraints,ref runtime).y;if(float.IsNaN(y)||float.IsInfinity(y))continue;runtime.mins[20]=Mathf.Min(runtime.mins[20],y);int part=runtime.vertexPart[i];if(part>=0)runtime.mins[part]=Mathf.Min(runtime.mins[part],y);int knee=runtime.nearKnee[i];if(knee>=0)runtime.mins[knee]=Mathf.Min(runtime.mins[knee],y);}}
         /// <summary>
         /// The score is the squared distance of each target part from floor+target, with knee slots
         /// (18, 19) weighted ×3. Any of the 18 body parts sinking more than 6 mm below the floor
         /// adds below²·24. For example, a hand 2 cm under the floor adds (0.014)²·24 ≈ 0.0047.
         /// </summary>
-        static float ContactCost(ref PoseConstraints a,ref PoseRuntime b,ref FloorFitter c)
-        {MeasureContacts(ref a,ref b);float cost=0;foreach(var target in c.targets){float m=b.mins[target.Key];if(float.IsInfinity(m))continue;float d=m-b.floor-target.Value;cost+=d*d*(target.Key>=18?3:1);}for(int i=0;i<18;i++)if(!float.IsInfinity(b.mins[i])){float below=Mathf.Max(0,b.floor-b.mins[i]-0.006f);cost+=below*below*24;}return cost;}
+        static float ContactCost(ref PoseConstraints constraints,ref PoseRuntime runtime,ref FloorFitter fitter)
+        {MeasureContacts(ref constraints,ref runtime);float cost=0;foreach(var target in fitter.targets){float m=runtime.mins[target.Key];if(float.IsInfinity(m))continue;float d=m-runtime.floor-target.Value;cost+=d*d*(target.Key>=18?3:1);}for(int i=0;i<18;i++)if(!float.IsInfinity(runtime.mins[i])){float below=Mathf.Max(0,runtime.floor-runtime.mins[i]-0.006f);cost+=below*below*24;}return cost;}
         /// <summary>
         /// Sets the joint to its initial rotation turned by angle degrees, then scores the pose.
         /// Every joint's offset adds a small penalty of o²·2.5e-7. For example, 20° costs 0.0001,
         /// the same as a 1 cm contact error, so large rotations win only when they buy real
         /// contact.
         /// </summary>
-        static float EvaluateOffset(int index,float angle,ref PoseConstraints a,ref PoseRuntime b,ref FloorFitter c)
-        {c.joints[index].localRotation=Quaternion.AngleAxis(angle,c.axes[index])*c.initial[index];float cost=ContactCost(ref a,ref b,ref c);for(int j=0;j<c.offsets.Count;j++){float o=j==index?angle:c.offsets[j];cost+=o*o*0.00000025f;}return cost;}
+        static float EvaluateOffset(int index,float angle,ref PoseConstraints constraints,ref PoseRuntime runtime,ref FloorFitter fitter)
+        {fitter.joints[index].localRotation=Quaternion.AngleAxis(angle,fitter.axes[index])*fitter.initial[index];float cost=ContactCost(ref constraints,ref runtime,ref fitter);for(int j=0;j<fitter.offsets.Count;j++){float o=j==index?angle:fitter.offsets[j];cost+=o*o*0.00000025f;}return cost;}
     }
 }
