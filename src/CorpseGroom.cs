@@ -42,14 +42,14 @@ public sealed class CorpseGroom : MonoBehaviour
     {
         if (!stand) return 0;
         // 0 means no stand, no helmet slot or an empty slot.
-        var a = stand.m_slots.FirstOrDefault(s => s.m_slot == VisSlot.Helmet);
-        return a != null ? a.m_visualHash : 0;
+        var slot = stand.m_slots.FirstOrDefault(s => s.m_slot == VisSlot.Helmet);
+        return slot != null ? slot.m_visualHash : 0;
     }
     internal static ItemDrop.ItemData.SharedData HelmetData(int hash)
     {
         // A zero hash or an item unknown to ObjectDB yields null.
-        var o = hash != 0 && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(hash) : null;
-        var drop = o ? o.GetComponent<ItemDrop>() : null;
+        var prefab = hash != 0 && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        var drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
         return drop ? drop.m_itemData.m_shared : null;
     }
     public static void SyncGroom(ArmorStand stand)
@@ -81,7 +81,7 @@ public sealed class CorpseGroom : MonoBehaviour
         if (helmetSynced && lastHelmet == helmet) return;
         // An unknown helmet hash returns without marking the helmet as synced, so the Start loop
         // retries until ObjectDB can resolve it.
-        var s = HelmetData(helmet); if (helmet != 0 && s == null) return;
+        var data = HelmetData(helmet); if (helmet != 0 && data == null) return;
         // Resolved once and cached. Failure throws, which SyncGroom catches and logs.
         if (getHairItem == null)
         {
@@ -91,8 +91,8 @@ public sealed class CorpseGroom : MonoBehaviour
             getHairItem = AccessTools.MethodDelegate<Func<VisEquipment, ItemDrop.ItemData.HelmetHairType, int, ItemDrop.ItemData.AccessoryType, int>>(getter);
         }
         var none = ItemDrop.ItemData.HelmetHairType.Default;
-        int hair = getHairItem(Visual, s == null ? none : s.m_helmetHideHair, originalHair, ItemDrop.ItemData.AccessoryType.Hair);
-        int beard = getHairItem(Visual, s == null ? none : s.m_helmetHideBeard, originalBeard, ItemDrop.ItemData.AccessoryType.Beard);
+        int hair = getHairItem(Visual, data == null ? none : data.m_helmetHideHair, originalHair, ItemDrop.ItemData.AccessoryType.Hair);
+        int beard = getHairItem(Visual, data == null ? none : data.m_helmetHideBeard, originalBeard, ItemDrop.ItemData.AccessoryType.Beard);
         // Destroy is deferred to the end of the frame, so old pieces are deactivated first and
         // never render alongside the replacements added below.
         foreach (var g in groomInstances)
@@ -102,11 +102,11 @@ public sealed class CorpseGroom : MonoBehaviour
         foreach (var model in new[] { hair, beard })
         {
             if (model == 0) continue;
-            var p = ObjectDB.instance.GetItemPrefab(model);
+            var prefab = ObjectDB.instance.GetItemPrefab(model);
             // A missing prefab or failed attach leaves helmetSynced false, so the next one-second
             // tick rebuilds both pieces. savedTone is already set here because appearanceReady is
             // only set after it.
-            if (!p || !AddVisual(p.name, tones[savedTone])) coherent = false;
+            if (!prefab || !AddVisual(prefab.name, tones[savedTone])) coherent = false;
         }
         RestoreGroomTint();
         lastHelmet = helmet; helmetSynced = coherent;
@@ -183,15 +183,15 @@ public sealed class CorpseGroom : MonoBehaviour
         Driver.forceRenderingOff = true;
         var src = Driver.sharedMaterials;
         var dst = BakedBody.sharedMaterials;
-        var eyeBlock = new MaterialPropertyBlock();
+        var block = new MaterialPropertyBlock();
         for (int i = 0; i < dst.Length && i < src.Length; i++)
         {
             // Upstream preserves the prefab's unique eyes material.
             if (dst[i] && dst[i].name.StartsWith("Corpse_MatteGrayEyes", StringComparison.Ordinal)) continue;
             dst[i] = src[i];
-            Driver.GetPropertyBlock(eyeBlock, i);
-            BakedBody.SetPropertyBlock(eyeBlock, i);
-            eyeBlock.Clear();
+            Driver.GetPropertyBlock(block, i);
+            BakedBody.SetPropertyBlock(block, i);
+            block.Clear();
         }
         // sharedMaterials returns a copy, so the edited array must be assigned back.
         BakedBody.sharedMaterials = dst;
@@ -217,21 +217,21 @@ public sealed class CorpseGroom : MonoBehaviour
             // The native stand loads later and ZDO ownership can settle after Awake.
             if (string.IsNullOrEmpty(value) && view.IsOwner() && PreparePools())
             {
-                var mesh = hairs[UnityEngine.Random.Range(0, hairs.Length)];
+                var hair = hairs[UnityEngine.Random.Range(0, hairs.Length)];
                 var beard = beards.Length == 0 ? "" : beards[UnityEngine.Random.Range(0, beards.Length)];
                 // Saved as "hair|beard|tone", e.g. "Hair7|Beard2|4"; with no beard prefabs it
                 // becomes "Hair7||4". Tone is 0 to tones.Length-1 because the int Range upper
                 // bound is exclusive.
-                value = $"{mesh}|{beard}|{UnityEngine.Random.Range(0, tones.Length)}";
+                value = $"{hair}|{beard}|{UnityEngine.Random.Range(0, tones.Length)}";
                 zdo.Set(Key, value);
                 if (Corpse01.DebugLogging) Log.LogInfo($"{name}: saved appearance {value}");
             }
             if (!string.IsNullOrEmpty(value) && value != applied && ObjectDB.instance)
             {
-                var p = value.Split('|');
+                var parts = value.Split('|');
                 // A malformed value is warned once per distinct string and then polled again, in
                 // case the owner overwrites it.
-                if (p.Length != 3 || !int.TryParse(p[2], out int tone))
+                if (parts.Length != 3 || !int.TryParse(parts[2], out int tone))
                 { if (invalid != value) { Log.LogWarning($"{name}: invalid saved appearance {value}"); invalid = value; }
                   yield return delay; continue; }
                 // A headless process records the value without building any visuals.
@@ -240,8 +240,8 @@ public sealed class CorpseGroom : MonoBehaviour
                 savedTone = Mathf.Clamp(tone, 0, tones.Length - 1);
                 // Names are stored, but attachment works on item hashes; an empty field maps to 0,
                 // which RefreshGroom skips.
-                originalHair = string.IsNullOrEmpty(p[0]) ? 0 : StableHash(p[0]);
-                originalBeard = string.IsNullOrEmpty(p[1]) ? 0 : StableHash(p[1]);
+                originalHair = string.IsNullOrEmpty(parts[0]) ? 0 : StableHash(parts[0]);
+                originalBeard = string.IsNullOrEmpty(parts[1]) ? 0 : StableHash(parts[1]);
                 appearanceReady = true;
                 // Forces RefreshGroom to rebuild even when the helmet hash is unchanged, since a
                 // new saved value means new models.
@@ -295,7 +295,7 @@ public sealed class CorpseGroom : MonoBehaviour
                     case "variant": case "quality": values[i] = p.Name == "quality" ? 1 : 0; break;
                     case "joint": values[i] = Mount; break;
                     case "enableEquipEffects": case "backAttach": values[i] = false; break;
-                    default: values[i] = p.ParameterType == typeof(Transform) ? (object)Mount : p.HasDefaultValue ? p.DefaultValue : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null; break;
+                    default: values[i] = p.ParameterType == typeof(Transform) ? Mount : p.HasDefaultValue ? p.DefaultValue : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null; break;
                 }
             }
             var showField = typeof(VisEquipment).GetField("m_isArmorStand", Flags);
@@ -420,8 +420,8 @@ public sealed class CorpseInteraction : MonoBehaviour, Hoverable, Interactable
     {
         // Non-admins get no hover name.
         if (!CorpsePermissions.IsAdmin()) return "";
-        var mannequin = Stand ? Stand.GetComponent<Piece>() : null;
-        return Translate(mannequin ? mannequin.m_name : "$corpse_desc");
+        var piece = Stand ? Stand.GetComponent<Piece>() : null;
+        return Translate(piece ? piece.m_name : "$corpse_desc");
     }
     public string GetHoverText()
     {
@@ -481,7 +481,7 @@ public sealed class CorpseInteraction : MonoBehaviour, Hoverable, Interactable
                 {
                     // The alternate action is honoured only for admins. Only the first occupied
                     // slot is removed.
-                    bool accepted = ((Interactable)sw).Interact(user, false, CorpsePermissions.IsAdmin() && alt);
+                    bool accepted = sw.Interact(user, false, CorpsePermissions.IsAdmin() && alt);
                     if (Corpse01.DebugLogging) Log.LogInfo($"{Stand.name}: remove slot={i}, accepted={accepted}");
                     return accepted;
                 }
