@@ -32,17 +32,17 @@ public sealed class CorpseHelmetMount : MonoBehaviour
         // Runs its setup only once. If NativeHead is not in Driver.bones or the bindpose count
         // differs, bones stays null and Align falls back to moving NativeHead alone.
         if (bones != null || !Driver || !Driver.sharedMesh || !NativeHead) return;
-        Transform[] mesh = Driver.bones; Matrix4x4[] bind = Driver.sharedMesh.bindposes;
-        int skull = Array.IndexOf(mesh, NativeHead);
-        if (skull < 0 || bind.Length != mesh.Length) return;
-        Matrix4x4 inverseHead = (Driver.transform.localToWorldMatrix * bind[skull].inverse).inverse;
+        Transform[] skinBones = Driver.bones; Matrix4x4[] bind = Driver.sharedMesh.bindposes;
+        int headIndex = Array.IndexOf(skinBones, NativeHead);
+        if (headIndex < 0 || bind.Length != skinBones.Length) return;
+        Matrix4x4 inverseHead = (Driver.transform.localToWorldMatrix * bind[headIndex].inverse).inverse;
         // Null bones are dropped, and bones are sorted shallowest first so that each parent is
         // placed before its children.
-        int[] ordered = System.Linq.Enumerable.Range(0, mesh.Length)
-            .Where((int i) => mesh[i])
-            .OrderBy((int i) => Depth(mesh[i]))
+        int[] ordered = Enumerable.Range(0, skinBones.Length)
+            .Where((int i) => skinBones[i])
+            .OrderBy((int i) => Depth(skinBones[i]))
             .ToArray();
-        bones = ordered.Select((int i) => mesh[i]).ToArray();
+        bones = ordered.Select((int i) => skinBones[i]).ToArray();
         headRelative = ordered.Select((int i) => inverseHead * Driver.transform.localToWorldMatrix * bind[i].inverse).ToArray();
     }
 
@@ -231,8 +231,8 @@ static class PoseBridge
                     w.Write(bones[i].name); w.Write(ParentIndex(bones, i));
                     // Writes the bone's rest transform in restMesh space, then its current pose
                     // relative to frame, in the same form TryApply reads.
-                    Matrix4x4 b = restMesh * bind[i].inverse;
-                    Vec(w, b.MultiplyPoint3x4(Vector3.zero)); Quat(w, b.rotation);
+                    Matrix4x4 rest = restMesh * bind[i].inverse;
+                    Vec(w, rest.MultiplyPoint3x4(Vector3.zero)); Quat(w, rest.rotation);
                     Vec(w, frame.InverseTransformPoint(bones[i].position));
                     Quat(w, Quaternion.Inverse(frame.rotation) * bones[i].rotation);
                 }
@@ -240,8 +240,8 @@ static class PoseBridge
                 for (int v = 0; v < verts.Length; v++)
                 {
                     // Vertices get zero UVs when the UV count does not match the vertex count.
-                    Vec(w, restMesh.MultiplyPoint3x4(verts[v])); Vector2 c = uv.Length == verts.Length ? uv[v] : Vector2.zero; w.Write(c.x); w.Write(c.y);
-                    BoneWeight g = weights[v]; w.Write(g.boneIndex0); w.Write(g.weight0); w.Write(g.boneIndex1); w.Write(g.weight1); w.Write(g.boneIndex2); w.Write(g.weight2); w.Write(g.boneIndex3); w.Write(g.weight3);
+                    Vec(w, restMesh.MultiplyPoint3x4(verts[v])); Vector2 texcoord = uv.Length == verts.Length ? uv[v] : Vector2.zero; w.Write(texcoord.x); w.Write(texcoord.y);
+                    BoneWeight boneWeight = weights[v]; w.Write(boneWeight.boneIndex0); w.Write(boneWeight.weight0); w.Write(boneWeight.boneIndex1); w.Write(boneWeight.weight1); w.Write(boneWeight.boneIndex2); w.Write(boneWeight.weight2); w.Write(boneWeight.boneIndex3); w.Write(boneWeight.weight3);
                 }
                 Material[] materials = skin.sharedMaterials; w.Write(mesh.subMeshCount);
                 for (int s = 0; s < mesh.subMeshCount; s++)
@@ -285,8 +285,7 @@ static class PoseBridge
         // texture is blitted to a readable copy.
         if (direct && direct.isReadable)
         {
-            object encoded = encode.Invoke(null, new object[] { direct });
-            byte[] directBytes = encoded as byte[];
+            byte[] directBytes = encode.Invoke(null, new object[] { direct }) as byte[];
             if (directBytes != null && directBytes.Length > 0)
             {
                 File.WriteAllBytes(Path.Combine(Folder, name), directBytes);
@@ -303,8 +302,7 @@ static class PoseBridge
             copy = new Texture2D(texture.width, texture.height, TextureFormat.RGBA32, false);
             copy.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
             copy.Apply();
-            object encoded = encode.Invoke(null, new object[] { copy });
-            byte[] bytes = encoded as byte[];
+            byte[] bytes = encode.Invoke(null, new object[] { copy }) as byte[];
             if (bytes == null || bytes.Length == 0) return "";
             File.WriteAllBytes(Path.Combine(Folder, name), bytes);
             return name;
