@@ -160,7 +160,7 @@ internal static class StaticBodies {
         string resource = "Corpse01.Meshes.body_" + id + ".mesh.gz";
         var raw = typeof(StaticBodies).Assembly.GetManifestResourceStream(resource);
         if (raw == null) throw new FileNotFoundException("Missing embedded mesh: " + resource);
-        var seen = new Dictionary<Vector3Int, Bounds>();
+        var cells = new Dictionary<Vector3Int, Bounds>();
         // Children and colliders take the root's layer, which is "piece" only when that layer
         // exists.
         int layer = LayerMask.NameToLayer("piece"); if (layer >= 0) root.layer = layer;
@@ -212,21 +212,21 @@ internal static class StaticBodies {
                         Mesh back = new Mesh { name = mesh.name + "_back" }; back.vertices = vertices; back.uv = uvs; back.colors32 = mesh.colors32;
                         // Swapping the second and third index reverses the winding, so (0,1,2)
                         // becomes (0,2,1) and the triangle faces the other way.
-                        int[] ri = (int[])tris.Clone(); for (int i = 0; i < ri.Length; i += 3) { int t = ri[i+1]; ri[i+1] = ri[i+2]; ri[i+2] = t; } back.triangles = ri;
+                        int[] reversed = (int[])tris.Clone(); for (int i = 0; i < reversed.Length; i += 3) { int t = reversed[i+1]; reversed[i+1] = reversed[i+2]; reversed[i+2] = t; } back.triangles = reversed;
                         back.normals = normals.Select(n => -n).ToArray(); back.RecalculateTangents(); back.RecalculateBounds();
                         var backChild = new GameObject("Baked body back " + id + " " + s); backChild.transform.SetParent(child.transform, false); backChild.layer = child.layer;
                         backChild.AddComponent<MeshFilter>().sharedMesh = back; backChild.AddComponent<MeshRenderer>().sharedMaterial = renderer.sharedMaterial;
                     }
                     if (shell) {
                         var shellMaterial = name.IndexOf("hair", StringComparison.OrdinalIgnoreCase) >= 0 && hairMaterial ? hairMaterial : skinMaterial;
-                        int material = Array.IndexOf(bodyMaterials, shellMaterial);
-                        if (material >= 0) {
+                        int slot = Array.IndexOf(bodyMaterials, shellMaterial);
+                        if (slot >= 0) {
                             // The renderer-wide block is copied first. Then the block of the
                             // matching body material slot goes onto slot 0, because each baked
                             // renderer has one material. This only happens when the shell material
                             // is one of the body's own materials.
                             block.Clear(); body.GetPropertyBlock(block); renderer.SetPropertyBlock(block);
-                            block.Clear(); body.GetPropertyBlock(block, material); renderer.SetPropertyBlock(block, 0);
+                            block.Clear(); body.GetPropertyBlock(block, slot); renderer.SetPropertyBlock(block, 0);
                         }
                     }
                     // Eyes are applied only to non-hair shell parts.
@@ -239,8 +239,8 @@ internal static class StaticBodies {
                     // 0.5 gives floor(2.27) = 2. A cell's bounds grow to cover whole triangles, so
                     // they can reach past the cell.
                     Vector3Int cell = new Vector3Int(Mathf.FloorToInt(center.x / .22f), Mathf.FloorToInt(center.y / .22f), Mathf.FloorToInt(center.z / .22f));
-                    if (!seen.TryGetValue(cell, out Bounds current)) current = new Bounds(a, Vector3.zero);
-                    current.Encapsulate(a); current.Encapsulate(b); current.Encapsulate(c); seen[cell] = current;
+                    if (!cells.TryGetValue(cell, out Bounds current)) current = new Bounds(a, Vector3.zero);
+                    current.Encapsulate(a); current.Encapsulate(b); current.Encapsulate(c); cells[cell] = current;
                 }
                 triangles += tc / 3;
             }
@@ -249,7 +249,7 @@ internal static class StaticBodies {
         }
         // Sorting the cells by x, y and z gives the reduction to 10 boxes a fixed input order
         // whatever the dictionary order is.
-        var placement = CorpseStaticMeshes.ReduceBounds(seen.OrderBy(p => p.Key.x).ThenBy(p => p.Key.y).ThenBy(p => p.Key.z).Select(p => p.Value), 10);
+        var placement = CorpseStaticMeshes.ReduceBounds(cells.OrderBy(p => p.Key.x).ThenBy(p => p.Key.y).ThenBy(p => p.Key.z).Select(p => p.Value), 10);
         foreach (var part in placement) {
             var colliderObject = new GameObject("Body collider");
             colliderObject.transform.SetParent(root.transform, false); colliderObject.layer = root.layer;
@@ -264,12 +264,12 @@ internal static class StaticBodies {
             root.AddComponent<CorpseStaticGroom>().Hair = staticHair.ToArray();
             // Hair renderers stay separate for grooming. Only enabled renderers with a single
             // material are merged, one merge per shared material.
-            var bodyOcclusionRenderers = root.GetComponentsInChildren<MeshRenderer>(true).Where(r => !staticHair.Contains(r)
+            var mergeable = root.GetComponentsInChildren<MeshRenderer>(true).Where(r => !staticHair.Contains(r)
                 && r.enabled && !r.forceRenderingOff && r.sharedMaterials.Length == 1 && r.sharedMaterial
                 && CorpseStaticMeshes.EmptyBlocks(r)).ToArray();
-            foreach (var group in bodyOcclusionRenderers.GroupBy(r => r.sharedMaterial)) CorpseStaticMeshes.Merge(root, group.ToArray(), info, warn);
+            foreach (var group in mergeable.GroupBy(r => r.sharedMaterial)) CorpseStaticMeshes.Merge(root, group.ToArray(), info, warn);
         }
-        info("Registered static body " + id + ": " + triangles + " triangles, " + placement.Count + " placement colliders (previous " + seen.Count + ")");
+        info("Registered static body " + id + ": " + triangles + " triangles, " + placement.Count + " placement colliders (previous " + cells.Count + ")");
         Transform headMount = new GameObject("BakedHead").transform; headMount.SetParent(root.transform, false); headMount.localPosition = head; headMount.localRotation = headRotation; return headMount;
     }
 }
