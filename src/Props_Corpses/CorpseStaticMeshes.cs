@@ -119,7 +119,7 @@ internal static class CorpseStaticMeshes
                         subMeshIndex = slot,
                         transform = matrices[i]
                     };
-                    triangleIndices += (long)source.GetIndexCount(slot);
+                    triangleIndices += source.GetIndexCount(slot);
                 }
                 var product = new Mesh();
                 temps.Add(product);
