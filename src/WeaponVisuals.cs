@@ -404,16 +404,16 @@ internal static class WeaponVisuals
     /// </summary>
     static List<Part> SingleAxe(GameObject item)
     {
-        Transform skined=item.transform.Find("attach_skin");
-        if(!skined) throw new InvalidOperationException("AxeBerzerkr: attach_skin missing");
-        SkinnedMeshRenderer selected=skined.GetComponentsInChildren<SkinnedMeshRenderer>(true)
+        Transform skinRoot=item.transform.Find("attach_skin");
+        if(!skinRoot) throw new InvalidOperationException("AxeBerzerkr: attach_skin missing");
+        SkinnedMeshRenderer selected=skinRoot.GetComponentsInChildren<SkinnedMeshRenderer>(true)
             .FirstOrDefault(r=>r.sharedMesh && r.bones.Any(b=>b && b.name=="RightHand") && r.bones.Any(b=>b && b.name=="LeftHand"));
         if(!selected) throw new InvalidOperationException("AxeBerzerkr: equipped hand mesh missing");
         Mesh visual=selected.sharedMesh;
         Transform[] bones=selected.bones;
         Transform hand=bones.First(b=>b && b.name=="RightHand");
         // Flags each bone slot that is RightHand or lies under it; null slots are false.
-        bool[] right=bones.Select(b=>(bool)b && Under(b,hand)).ToArray();
+        bool[] right=bones.Select(b=>b && Under(b,hand)).ToArray();
         float[] weights=RightWeights(visual,right);
         Vector3[] vertices;
         Vector2[] uv;
@@ -528,8 +528,8 @@ internal static class WeaponVisuals
                         {
                             // Positions are baked into item space through the part frame.
                             Vec(w,part.Frame.MultiplyPoint3x4(vertices[v]));
-                            Vector2 one=uv.Length==vertices.Length?uv[v]:Vector2.zero;
-                            w.Write(one.x);w.Write(one.y);
+                            Vector2 texcoord=uv.Length==vertices.Length?uv[v]:Vector2.zero;
+                            w.Write(texcoord.x);w.Write(texcoord.y);
                         }
                         Material[] mats=part.Renderer.sharedMaterials;
                         w.Write(m.subMeshCount);
