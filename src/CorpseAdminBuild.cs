@@ -230,7 +230,7 @@ internal static class CorpseAdminBuild
         if (CorpsePermissions.CanPlace) return;
         try
         {
-            if (!(PiecesField?.GetValue(__instance) is System.Collections.Generic.List<GameObject> pieces)) { warnIfUnsupported(); return; }
+            if (!(PiecesField?.GetValue(__instance) is System.Collections.Generic.List<GameObject> pieces)) { WarnIfUnsupported(); return; }
             // Without corpses the list is left untouched, avoiding a copy on every update.
             if (!pieces.Any(IsCorpse)) return;
             var filtered = pieces.Where(p => !IsCorpse(p)).ToList();
@@ -238,7 +238,7 @@ internal static class CorpseAdminBuild
             __state = pieces;
         }
         catch (Exception e) { if (!warnedMenu) { warnedMenu = true; Warn?.Invoke("Corpse admin menu filter: " + e.Message); } }
-        void warnIfUnsupported() { if (!warnedMenu) { warnedMenu = true; Warn?.Invoke("Corpse admin: unsupported PieceTable.m_pieces; placement guard remains active."); } }
+        void WarnIfUnsupported() { if (!warnedMenu) { warnedMenu = true; Warn?.Invoke("Corpse admin: unsupported PieceTable.m_pieces; placement guard remains active."); } }
     }
     private static Exception RestoreMenu(PieceTable __instance,
         System.Collections.Generic.List<GameObject> __state, Exception __exception)
@@ -261,7 +261,7 @@ internal static class CorpseAdminBuild
         // No piece or object argument: inspect the player's active ghost.
         if (player && !args.Any(a => a is Piece || a is GameObject))
         {
-            var ghost = AccessTools.Field(typeof(Player), "m_placementGhost")?.GetValue(player) as GameObject;
+            var ghost = GhostField?.GetValue(player) as GameObject;
             if (IsCorpse(ghost)) return false;
         }
         return true;
